@@ -51,13 +51,19 @@ namespace RegFirewallForSQL
             si.Arguments = "advfirewall firewall add rule name=\"SQL Server\" dir=in program=\"" + conffile + "\" action=allow protocol=UDP profile=private,public localip=any remoteip=any";
             // Each rule covers a single protocol, so UDP and TCP each get their own rule under the
             // same name.
-            Process.Start(si);
+            if (!RunNetsh(si))
+            {
+                return;
+            }
 
             si.Arguments = "advfirewall firewall add rule name=\"SQL Server\" dir=in program=\"" + conffile + "\" action=allow protocol=TCP profile=private,public localip=any remoteip=any";
-            Process.Start(si);
+            if (!RunNetsh(si))
+            {
+                return;
+            }
 
 
-            // The browser service is checked only after the server rules have been started. If it
+            // The browser service is checked only after the server rules have been added. If it
             // is missing, the server rules remain in place.
             rk = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\SQLBrowser");
             if (rk == null)
@@ -86,12 +92,33 @@ namespace RegFirewallForSQL
             }
 
             si.Arguments = "advfirewall firewall add rule name=\"SQL Server Browser\" dir=in program=\"" + conffile + "\" action=allow protocol=UDP profile=private,public localip=any remoteip=any";
-            Process.Start(si);
+            if (!RunNetsh(si))
+            {
+                return;
+            }
 
             si.Arguments = "advfirewall firewall add rule name=\"SQL Server Browser\" dir=in program=\"" + conffile + "\" action=allow protocol=TCP profile=private,public localip=any remoteip=any";
-            Process.Start(si);
+            if (!RunNetsh(si))
+            {
+                return;
+            }
 
             MessageBox.Show("SQL Server のファイアウォール例外登録が完了しました。");
+        }
+
+        /// <summary>
+        /// netsh を実行して終了を待ち、失敗したらそれを知らせる
+        /// </summary>
+        static bool RunNetsh(ProcessStartInfo si)
+        {
+            Process p = Process.Start(si);
+            p.WaitForExit();
+            if (p.ExitCode != 0)
+            {
+                MessageBox.Show("SQL Server のファイアウォール例外登録に失敗しました。");
+                return false;
+            }
+            return true;
         }
     }
 }
