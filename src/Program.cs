@@ -22,6 +22,7 @@ namespace RegFirewallForSQL
                 return;
             }
             string keyval = (string)rk.GetValue("ImagePath");
+            rk.Close();
 
             bool bfind = false;
             string conffile = "";
@@ -72,6 +73,7 @@ namespace RegFirewallForSQL
                 return;
             }
             keyval = (string)rk.GetValue("ImagePath");
+            rk.Close();
 
             bfind = false;
             conffile = "";
